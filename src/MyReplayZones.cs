@@ -89,7 +89,9 @@ namespace WiRNS
 						messageHeader = WiRNSMain.aPath + "\\Zones\\" + parameters[1] + ".txt";
 						messageContent = WiRNSMain.aPath + "\\Zones\\" + parameters[1] + ".info";
 						
-						if (File.Exists(messageHeader) && File.Exists(messageContent))
+						//Serve only files inside the Zones folder
+						if (File.Exists(messageHeader) && File.Exists(messageContent) &&
+							Path.GetFullPath(messageHeader).StartsWith(Path.GetFullPath(WiRNSMain.aPath + "\\Zones\\"), StringComparison.Ordinal))
 						{
 							string sContent = WiRNSMain.ReadFile(messageHeader, true);
 							
@@ -141,7 +143,8 @@ namespace WiRNS
 					//Headers
 					messageContent = WiRNSMain.aPath + "\\Zones\\" + mirrorFile + ".info";
 					
-					if (File.Exists(messageHeader) && File.Exists(messageContent))
+					if (File.Exists(messageHeader) && File.Exists(messageContent) &&
+						Path.GetFullPath(messageHeader).StartsWith(Path.GetFullPath(WiRNSMain.aPath + "\\Zones\\"), StringComparison.Ordinal))
 					{
 						BinaryReader br = new BinaryReader( File.Open(messageHeader, FileMode.Open, FileAccess.Read) );
 						messageBuffer = br.ReadBytes((int)br.BaseStream.Length);
@@ -225,7 +228,7 @@ namespace WiRNS
 							"Transfer-Encoding: chunked"+"\r\n"+
 							"Content-Type: text/html; charset=iso-8859-1"+"\r\n"+
 							"\r\n"+
-							content);
+							content.Length.ToString("X")+"\r\n"+content+"\r\n"+"0"+"\r\n"+"\r\n");
 					}
 				}
 			}

@@ -69,6 +69,9 @@ namespace WiRNS.Tests
 			Assert.StartsWith("HTTP/1.1 200 OK\r\n", GetText("/cgi-bin/2.0/getmirror2.pl?name=zone1", "If-None-Match: \"old\"\r\n"));
 			Assert.StartsWith("HTTP/1.1 490 Data Unavailable\r\n", GetText("/cgi-bin/2.0/getmirror2.pl?name=zone2"));
 			Assert.StartsWith("HTTP/1.1 400 Bad Request\r\n", GetText("/cgi-bin/2.0/getmirror2.pl?zone=zone1"));
+			File.Copy(Path.Combine(zones, "zone1.txt"), Path.Combine(WiRNSMain.aPath, "zone1.txt"));
+			File.Copy(Path.Combine(zones, "zone1.info"), Path.Combine(WiRNSMain.aPath, "zone1.info"));
+			Assert.StartsWith("HTTP/1.1 490 Data Unavailable\r\n", GetText("/cgi-bin/2.0/getmirror2.pl?name=../zone1"));
 		}
 		
 		[Fact]
@@ -83,6 +86,9 @@ namespace WiRNS.Tests
 			Assert.EndsWith("\r\nContent-Length: 6\r\n\r\n", Encoding.ASCII.GetString(response, 0, response.Length - data.Length));
 			Assert.Equal(data, new ArraySegment<byte>(response, response.Length - data.Length, data.Length));
 			Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", GetText("/mirror/a/c.bin"));
+			File.Copy(Path.Combine(zones, "a", "b.bin"), Path.Combine(WiRNSMain.aPath, "b.bin"));
+			File.Copy(Path.Combine(zones, "a", "b.bin.info"), Path.Combine(WiRNSMain.aPath, "b.bin.info"));
+			Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", GetText("/mirror/../b.bin"));
 		}
 		
 		[Fact]
