@@ -73,7 +73,7 @@ namespace WiRNS
 			{
 				retBuffer = new byte[0];
 				byte[] messageBuffer = new byte[0];
-				string messageContent = "";
+				string messageInfo = "";
 				string messageHeader = "";
 				string messageName = null;
 				string messageETag = null;
@@ -87,10 +87,10 @@ namespace WiRNS
 					if (parameters[0] == "name")
 					{
 						messageHeader = WiRNSMain.aPath + "\\Zones\\" + parameters[1] + ".txt";
-						messageContent = WiRNSMain.aPath + "\\Zones\\" + parameters[1] + ".info";
+						messageInfo = WiRNSMain.aPath + "\\Zones\\" + parameters[1] + ".info";
 						
 						//Serve only files inside the Zones folder
-						if (File.Exists(messageHeader) && File.Exists(messageContent) &&
+						if (File.Exists(messageHeader) && File.Exists(messageInfo) &&
 							Path.GetFullPath(messageHeader).StartsWith(Path.GetFullPath(WiRNSMain.aPath + "\\Zones\\"), StringComparison.Ordinal))
 						{
 							string sContent = WiRNSMain.ReadFile(messageHeader, true);
@@ -98,7 +98,7 @@ namespace WiRNS
 							if (sContent != null)
 								messageBuffer = Encoding.Default.GetBytes(sContent);
 							
-							messageContent = WiRNSMain.ReadFile(messageContent);
+							messageInfo = WiRNSMain.ReadFile(messageInfo);
 							
 							WebHeaderCollection httpHeaders = new WebHeaderCollection();
 							for (int i = 1; i < lines.Length; i++)
@@ -141,23 +141,23 @@ namespace WiRNS
 					messageHeader = WiRNSMain.aPath + "\\Zones\\" + mirrorFile;
 					
 					//Headers
-					messageContent = WiRNSMain.aPath + "\\Zones\\" + mirrorFile + ".info";
+					messageInfo = WiRNSMain.aPath + "\\Zones\\" + mirrorFile + ".info";
 					
-					if (File.Exists(messageHeader) && File.Exists(messageContent) &&
+					if (File.Exists(messageHeader) && File.Exists(messageInfo) &&
 						Path.GetFullPath(messageHeader).StartsWith(Path.GetFullPath(WiRNSMain.aPath + "\\Zones\\"), StringComparison.Ordinal))
 					{
 						BinaryReader br = new BinaryReader( File.Open(messageHeader, FileMode.Open, FileAccess.Read) );
 						messageBuffer = br.ReadBytes((int)br.BaseStream.Length);
 						br.Close();
-						messageContent = WiRNSMain.ReadFile(messageContent);
+						messageInfo = WiRNSMain.ReadFile(messageInfo);
 					}
 				}
 				
-				if (messageBuffer.Length > 0 && messageContent != null && messageContent.Length > 0)
+				if (messageBuffer.Length > 0 && messageInfo != null && messageInfo.Length > 0)
 				{
 					messageHeader = "HTTP/1.1 200 OK"+"\r\n"+
 						"Date: "+serverTime+"\r\n";
-					string[] strTmp = messageContent.Replace("\r\n", "\n").Split('\n');
+					string[] strTmp = messageInfo.Replace("\r\n", "\n").Split('\n');
 					
 					for(int idx = 0; idx < strTmp.Length; idx++)
 					{
