@@ -157,16 +157,16 @@ namespace WiRNS
 				{
 					messageHeader = "HTTP/1.1 200 OK"+"\r\n"+
 						"Date: "+serverTime+"\r\n";
-					string[] strTmp = messageInfo.Replace("\r\n", "\n").Split('\n');
+					string[] infoLines = messageInfo.Replace("\r\n", "\n").Split('\n');
 					
-					for(int idx = 0; idx < strTmp.Length; idx++)
+					for(int idx = 0; idx < infoLines.Length; idx++)
 					{
-						if (!strTmp[idx].StartsWith("HTTP/") &&
-							!strTmp[idx].StartsWith("Date:") &&
-							strTmp[idx].Length > 0)
+						if (!infoLines[idx].StartsWith("HTTP/") &&
+							!infoLines[idx].StartsWith("Date:") &&
+							infoLines[idx].Length > 0)
 						{
-							if (strTmp[idx].StartsWith("ETag:") &&
-								messageETag != null && strTmp[idx].Equals("ETag: " + messageETag))
+							if (infoLines[idx].StartsWith("ETag:") &&
+								messageETag != null && infoLines[idx].Equals("ETag: " + messageETag))
 							{
 								WiRNSMain.WiRNSLogger.Log("[PLUGIN] MyReplayZones: Skipping " + messageName + " data" + remoteText + ".");
 								retBuffer = Encoding.Default.GetBytes(	"HTTP/1.1 304 Not Modified" + "\r\n" +
@@ -177,7 +177,7 @@ namespace WiRNS
 									"\r\n" );
 								return retBuffer;
 							}
-							messageHeader += strTmp[idx] + "\r\n";
+							messageHeader += infoLines[idx] + "\r\n";
 						}
 					}
 					
